@@ -148,3 +148,57 @@ internal sealed class TokenPlaceholderPayload
     public string? TokenType { get; set; }
     public string? TokenValue { get; set; }
 }
+
+internal enum AuthMode
+{
+    Hmac,
+    Rsa
+}
+
+internal enum SignatureEncoding
+{
+    Hex
+}
+
+internal enum WebEpsType
+{
+    MobileRegistration,
+    Purchase
+}
+
+internal sealed class CardTypePayload
+{
+    public string Name { get; set; } = string.Empty;
+
+    public string Type { get; set; } = string.Empty;
+}
+
+internal sealed class CustomerAccountPayload
+{
+    public AddressPayload BillingAddress { get; set; } = new();
+
+    public int UniqueId { get; set; }
+
+    public string FullName { get; set; } = string.Empty;
+
+    public string Birthdate { get; set; } = string.Empty;
+
+    public string PhoneNumber { get; set; } = string.Empty;
+}
+
+internal sealed class AddressPayload
+{
+    public string AddressLine1 { get; set; } = string.Empty;
+
+    public string? AddressLine2 { get; set; }
+
+    public string City { get; set; } = string.Empty;
+
+    public string StateProvince { get; set; } = string.Empty;
+
+    public string PostalCode { get; set; } = string.Empty;
+
+    public string Country { get; set; } = string.Empty;
+
+    public int UniqueId { get; set; }
+}

@@ -862,6 +862,6 @@ internal sealed class MobileDeviceRegistrationCli
         Console.WriteLine("  --ClientApplicationName Required");
         Console.WriteLine();
         WriteSection("Example");
-        Console.WriteLine("  dotnet run --project .\\MobileDeviceRegistrationCli\\MobileDeviceRegistrationCli.csproj -- --WebEpsType MobileRegistration --AuthMode Hmac --ApiBaseUrl https://YOUR-HOST/WebEPS/v1.4 --PublicPEMPath ..\\certificates\\YOUR_DEVICE.Public.pem --ClientApiKey YOUR_API_KEY --ClientApiSecret YOUR_API_SECRET --DeviceId YOUR_DEVICE_ID --CompanyNumber 949 --StoreNumber 13 --LaneNumber 1 --ClientApplicationName CSharp-TestApp");
+        Console.WriteLine("  dotnet run --project 001_part/src -- --WebEpsType MobileRegistration --AuthMode Hmac --ApiBaseUrl https://YOUR-HOST/WebEPS --PublicPEMPath keys/YOUR_DEVICE.Public.pem --ClientApiKey YOUR_API_KEY --ClientApiSecret YOUR_API_SECRET --DeviceId YOUR_DEVICE_ID --CompanyNumber 949 --StoreNumber 13 --LaneNumber 1 --ClientApplicationName CSharp-TestApp");
     }
 }
