@@ -1,7 +1,17 @@
 // Console in/out are process-wide, so every test that redirects them lives in this one class and
 // runs one at a time.
-public class MobileDeviceRegistrationCliTests
+public class MobileDeviceRegistrationCliTests(WebEpsStubFixture stub) : IClassFixture<WebEpsStubFixture>
 {
+    private string[] Common(string deviceId, params string[] args)
+    {
+        return
+        [
+            "--ApiBaseUrl", stub.ApiBaseUrl, "--ClientApiKey", WebEpsStubFixture.ApiKey, "--DeviceId", deviceId,
+            "--CompanyNumber", "949", "--StoreNumber", "13", "--LaneNumber", "1", "--ClientApplicationName", "Tests",
+            .. args
+        ];
+    }
+
     private static async Task<(int ExitCode, string Output)> RunAsync(string input, params string[] args)
     {
         var originalOut = Console.Out;
@@ -46,5 +56,59 @@ public class MobileDeviceRegistrationCliTests
 
         Assert.Equal(1, exitCode);
         Assert.Contains(expected, output);
+    }
+
+    [Fact]
+    public async Task RegisterThenPurchase_BothSucceedAgainstTheStandIn()
+    {
+        var (registerExit, registerOutput) = await RunAsync(string.Empty, Common("device-1",
+            "--WebEpsType", "MobileRegistration", "--PublicPEMPath", stub.PublicPemPath,
+            "--ClientApiSecret", WebEpsStubFixture.ApiSecret));
+        var (purchaseExit, purchaseOutput) = await RunAsync(string.Empty, Common("device-1",
+            "--WebEpsType", "Purchase", "--PrivatePEMPath", stub.PrivatePemPath,
+            "--Password", WebEpsStubFixture.Password));
+
+        Assert.Equal(0, registerExit);
+        Assert.Contains("Status Code: 200 OK", registerOutput);
+        Assert.Contains("MobileRegistration Response (typed)", registerOutput);
+        Assert.Contains("ServerPublicKeyFormat: XML", registerOutput);
+        Assert.Contains("ServerPublicKey: <RSAKeyValue><Modulus>", registerOutput);
+        Assert.Equal(0, purchaseExit);
+        Assert.Contains("LocalRsaSignatureVerify: True", purchaseOutput);
+        Assert.Contains("\"Amount\":1.76", purchaseOutput);
+    }
+
+    [Fact]
+    public async Task Register_WithWrongSecret_PrintsTheRejectionAndExitsOne()
+    {
+        var (exitCode, output) = await RunAsync(string.Empty, Common("device-2",
+            "--WebEpsType", "MobileRegistration", "--PublicPEMPath", stub.PublicPemPath, "--ClientApiSecret", "WRONG"));
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Status Code: 401 Unauthorized", output);
+        Assert.Contains("HMAC signature", output);
+    }
+
+    [Fact]
+    public async Task Purchase_WithWrongPassword_ExitsOne()
+    {
+        var (exitCode, output) = await RunAsync(string.Empty, Common("device-3",
+            "--WebEpsType", "Purchase", "--PrivatePEMPath", stub.PrivatePemPath, "--Password", "wrong"));
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains($"Error: Failed to decrypt private PEM at '{stub.PrivatePemPath}'", output);
+    }
+
+    [Fact]
+    public async Task Register_AsksForTypeAndPemPathUntilValid()
+    {
+        var input = $"Refund\nMobileRegistration\nmissing.pem\n{stub.PublicPemPath}\n";
+
+        var (exitCode, output) = await RunAsync(input, Common("device-4", "--ClientApiSecret", WebEpsStubFixture.ApiSecret));
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Invalid WebEpsType. Allowed values: MobileRegistration, Purchase.", output);
+        Assert.Contains("File not found:", output);
+        Assert.Contains("Status Code: 200 OK", output);
     }
 }
