@@ -24,7 +24,7 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
-    public void GenerateKeys_WritesFourFilesAndShowsTheFirst()
+    public void GenerateKeys_WritesTheKeyFilesAndShowsTheFirst()
     {
         var viewModel = CreateViewModel();
         viewModel.KeySecret = "passphrase";
@@ -34,13 +34,22 @@ public sealed class MainViewModelTests : IDisposable
 
         Assert.Equal("RSA key files generated successfully.", viewModel.StatusMessage);
         Assert.Equal(
-            ["device.Private.pem", "device.Private.xml", "device.Public.pem", "device.Public.xml"],
+            ["device.Private.pem", "device.Public.pem", "device.Public.xml"],
             viewModel.GeneratedFiles.Select(Path.GetFileName));
+        Assert.False(File.Exists(Path.Combine(_outputDirectory, "device.Private.xml")));
         Assert.Equal(viewModel.GeneratedFiles[0], viewModel.SelectedGeneratedFile);
         Assert.StartsWith("-----BEGIN ENCRYPTED PRIVATE KEY-----", viewModel.SelectedFileContent);
         using var rsa = RSA.Create();
         rsa.ImportFromEncryptedPem(viewModel.SelectedFileContent, "passphrase");
         Assert.Equal(2048, rsa.KeySize);
+
+        viewModel.KeySecret = "";
+        viewModel.GenerateKeysCommand.Execute(null);
+
+        Assert.Equal(
+            ["device.Private.pem", "device.Private.xml", "device.Public.pem", "device.Public.xml"],
+            viewModel.GeneratedFiles.Select(Path.GetFileName));
+        Assert.StartsWith("-----BEGIN RSA PRIVATE KEY-----", viewModel.SelectedFileContent);
     }
 
     [Fact]

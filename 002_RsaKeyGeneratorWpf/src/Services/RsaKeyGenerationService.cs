@@ -8,7 +8,8 @@ namespace RsaKeyGeneratorWpf.Services;
 
 /// <summary>
 /// Builds one RSA key pair and writes it as four UTF-8 files: private and public, each in PEM and
-/// XML.
+/// XML. With a passphrase the private key is written only as encrypted PEM, as XML has no
+/// encrypted form.
 /// </summary>
 public sealed class RsaKeyGenerationService
 {
@@ -66,17 +67,17 @@ public sealed class RsaKeyGenerationService
         // Without a BOM, each PEM file starts directly with its BEGIN line.
         var utf8NoBom = new UTF8Encoding(false);
         File.WriteAllText(privatePemPath, privatePem, utf8NoBom);
-        File.WriteAllText(privateXmlPath, privateXml, utf8NoBom);
+        if (string.IsNullOrWhiteSpace(request.KeySecret))
+        {
+            File.WriteAllText(privateXmlPath, privateXml, utf8NoBom);
+        }
+
         File.WriteAllText(publicPemPath, publicPem, utf8NoBom);
         File.WriteAllText(publicXmlPath, publicXml, utf8NoBom);
 
-        return
-        [
-            privatePemPath,
-            privateXmlPath,
-            publicPemPath,
-            publicXmlPath
-        ];
+        return string.IsNullOrWhiteSpace(request.KeySecret)
+            ? [privatePemPath, privateXmlPath, publicPemPath, publicXmlPath]
+            : [privatePemPath, publicPemPath, publicXmlPath];
     }
 
     private static void ValidateRequest(KeyGenerationRequest request)
