@@ -371,9 +371,7 @@ internal sealed class MobileDeviceRegistrationCli
 
     private static HttpClient CreateHttpClient()
     {
-        var handler = new HttpClientHandler();
-
-        return new HttpClient(handler);
+        return new HttpClient(new HttpClientHandler());
     }
 
     private static HttpRequestMessage BuildSignedRequest(AppOptions options, string endpoint, string body,
